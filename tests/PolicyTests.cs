@@ -7,15 +7,13 @@ using System.Security.Principal;
 using System.Text;
 using Xunit;
 
-public class PolicyTests {
+public class PolicyTests : IDisposable {
     static readonly SecurityIdentifier Administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
     static readonly SecurityIdentifier Users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
 
-    static string NewTempFolder() {
-        string folder = Path.Combine(Path.GetTempPath(), "ixdetec-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
+    readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ixdetec-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() { Directory.Delete(temp, true); }
 
     static void Refused(string message, Action action) {
         Assert.Equal(message, Assert.Throws<InvalidOperationException>(action).Message);
@@ -23,7 +21,7 @@ public class PolicyTests {
 
     [Fact]
     public void InstallPathTakesOnlyFoldersStrictlyBelowTheRoot() {
-        string root = NewTempFolder();
+        string root = temp;
         // The policy separates levels with '\', which Mono keeps as a plain character in a name.
         Assert.Equal(root + @"\app", MivelixServicePolicy.InstallPath(root + @"\app\", root));
         const string refused = "后台服务需要安装在 Program Files 的受保护应用文件夹中。";
@@ -34,7 +32,6 @@ public class PolicyTests {
 
     [Fact]
     public void UserInstallPathRefusesQuotesFilesLinksAndTheHomeFolder() {
-        string temp = NewTempFolder();
         Refused("请选择本机的应用安装文件夹。", () => MivelixServicePolicy.UserInstallPath(temp + "/a\"b"));
         File.WriteAllText(Path.Combine(temp, "file"), "");
         Refused("安装目录与现有文件冲突。", () => MivelixServicePolicy.UserInstallPath(Path.Combine(temp, "file", "app")));

@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Text;
 using Xunit;
 
 public class PolicyTests : IDisposable {
@@ -21,13 +20,12 @@ public class PolicyTests : IDisposable {
 
     [Fact]
     public void InstallPathTakesOnlyFoldersStrictlyBelowTheRoot() {
-        string root = temp;
         // The policy separates levels with '\', which Mono keeps as a plain character in a name.
-        Assert.Equal(root + @"\app", MivelixServicePolicy.InstallPath(root + @"\app\", root));
+        Assert.Equal(temp + @"\app", MivelixServicePolicy.InstallPath(temp + @"\app\", temp));
         const string refused = "后台服务需要安装在 Program Files 的受保护应用文件夹中。";
-        Refused(refused, () => MivelixServicePolicy.InstallPath(root, root));
-        Refused(refused, () => MivelixServicePolicy.InstallPath(root + @"X\app", root));
-        Refused(refused, () => MivelixServicePolicy.InstallPath(root + @"\app/a/../b", root));
+        Refused(refused, () => MivelixServicePolicy.InstallPath(temp, temp));
+        Refused(refused, () => MivelixServicePolicy.InstallPath(temp + @"X\app", temp));
+        Refused(refused, () => MivelixServicePolicy.InstallPath(temp + @"\app/a/../b", temp));
     }
 
     [Fact]

@@ -6,14 +6,14 @@ using Xunit;
 public class NodeResourceTests {
     [Fact]
     public void EmbeddedNodeSettingsReachTheReceiverFile() {
-        Dictionary<string, object> publics;
+        Dictionary<string, object> nodeSettings;
         using (var stream = typeof(IxdeTec).Assembly.GetManifestResourceStream("Service.Node"))
         using (var reader = new StreamReader(stream))
-            publics = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+            nodeSettings = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
         string receiver = MivelixServicePolicy.ReceiverOptions("[options]\nstop-service = 'Y'\n",
-            (string)publics["rendezvousServer"], (string)publics["relayServer"], (string)publics["serverKey"]);
-        Assert.Contains("custom-rendezvous-server = '" + publics["rendezvousServer"] + "'\r\n", receiver);
-        Assert.Contains("relay-server = '" + publics["relayServer"] + "'\r\n", receiver);
-        Assert.Contains("key = '" + publics["serverKey"] + "'\r\n", receiver);
+            (string)nodeSettings["rendezvousServer"], (string)nodeSettings["relayServer"], (string)nodeSettings["serverKey"]);
+        Assert.Contains("custom-rendezvous-server = '" + nodeSettings["rendezvousServer"] + "'\r\n", receiver);
+        Assert.Contains("relay-server = '" + nodeSettings["relayServer"] + "'\r\n", receiver);
+        Assert.Contains("key = '" + nodeSettings["serverKey"] + "'\r\n", receiver);
     }
 }

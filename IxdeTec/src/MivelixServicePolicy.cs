@@ -144,12 +144,12 @@ internal static class MivelixServicePolicy {
             // non-matching line is ignored, not rejected.
             Match match = Regex.Match(line, "^([a-z0-9-]+)\\s*=\\s*(['\"])([A-Za-z0-9+/=_:.-]{0,8192})\\2\\s*$");
             if (!match.Success || !Options.Contains(match.Groups[1].Value)) continue;
-            string key2 = match.Groups[1].Value, raw = match.Groups[3].Value;
+            string name = match.Groups[1].Value, raw = match.Groups[3].Value;
             // A repeated allowed key is an error, even if both values are identical.
-            if (values.ContainsKey(key2)) throw new InvalidOperationException("设备配置存在重复字段。");
-            if (key2 == "stop-service" && raw != "" && raw != "Y") throw new InvalidOperationException("协助开关无效。");
-            if (key2 == "mivelix-temporary-mode" && raw != "single" && raw != "today") throw new InvalidOperationException("临时密码模式无效。");
-            values.Add(key2, raw);
+            if (values.ContainsKey(name)) throw new InvalidOperationException("设备配置存在重复字段。");
+            if (name == "stop-service" && raw != "" && raw != "Y") throw new InvalidOperationException("协助开关无效。");
+            if (name == "mivelix-temporary-mode" && raw != "single" && raw != "today") throw new InvalidOperationException("临时密码模式无效。");
+            values.Add(name, raw);
         }
         // Quotes are outside the allowed character set, so these values cannot break out of the
         // single-quoted output.

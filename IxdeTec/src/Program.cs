@@ -144,14 +144,14 @@ internal static class IxdeTec {
     /// overwritten.
     /// </summary>
     private static void Migrate(string snapshot) {
-        var claimDir = MivelixServicePolicy.ServiceConfigPath(
+        var configDir = MivelixServicePolicy.ServiceConfigPath(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-        var claimPath = Path.Combine(claimDir, "数智邦远程协作.toml");
-        var receiverPath = Path.Combine(claimDir, "数智邦远程协作2.toml");
-        var parent = Path.GetDirectoryName(claimDir);
-        // The parent is handled before claimDir so that it gets the protected ACL rather than
-        // being created implicitly along with claimDir.
-        foreach (var directory in new[] { parent, claimDir }) {
+        var identityPath = Path.Combine(configDir, "数智邦远程协作.toml");
+        var receiverPath = Path.Combine(configDir, "数智邦远程协作2.toml");
+        var parent = Path.GetDirectoryName(configDir);
+        // The parent is handled before configDir so that it gets the protected ACL rather than
+        // being created implicitly along with configDir.
+        foreach (var directory in new[] { parent, configDir }) {
             if (Directory.Exists(directory)) {
                 if ((File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0)
                     throw new InvalidOperationException("后台配置目录不能是目录联接。");
@@ -163,40 +163,40 @@ internal static class IxdeTec {
         }
         string primarySource = snapshot, primaryName = "identity.toml";
         string receiverName = "receiver.toml";
-        var lr93Dir = Path.Combine(Environment.GetFolderPath(
+        var appDataDir = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.CommonApplicationData), "数智邦远程协作");
-        var lr93Service = Path.Combine(lr93Dir, "service-config");
+        var appServiceConfig = Path.Combine(appDataDir, "service-config");
         // An InvalidOperationException from these checks keeps the snapshot source and file names;
         // exceptions of any other type still propagate.
-        if (Directory.Exists(lr93Service)) {
+        if (Directory.Exists(appServiceConfig)) {
             try {
-                foreach (var directory in new[] { lr93Dir, lr93Service }) {
+                foreach (var directory in new[] { appDataDir, appServiceConfig }) {
                     if ((File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0)
                         throw new InvalidOperationException();
                     MivelixServicePolicy.CheckSecurity(Directory.GetAccessControl(directory));
                 }
-                if (File.Exists(Path.Combine(lr93Service, "数智邦远程协作.toml"))) {
-                    primarySource = lr93Service;
+                if (File.Exists(Path.Combine(appServiceConfig, "数智邦远程协作.toml"))) {
+                    primarySource = appServiceConfig;
                     primaryName = "数智邦远程协作.toml"; receiverName = "数智邦远程协作2.toml";
                 }
             } catch (InvalidOperationException) {}
         }
         // The identity file is written only when the target is absent and the source text is
         // non-empty.
-        var existing = ReadBounded(Path.Combine(primarySource, primaryName));
-        if (!File.Exists(claimPath) && existing.Length > 0) WriteNewConfig(claimPath, existing);
+        var identity = ReadBounded(Path.Combine(primarySource, primaryName));
+        if (!File.Exists(identityPath) && identity.Length > 0) WriteNewConfig(identityPath, identity);
         // If a receiver file already exists, migration stops here and the embedded defaults are
         // never read.
         if (File.Exists(receiverPath)) return;
-        Dictionary<string, object> publics;
+        Dictionary<string, object> nodeSettings;
         // The embedded JSON supplies the rendezvousServer, relayServer and serverKey strings.
         // ReceiverOptions combines them with the source receiver text, which may be empty.
         using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Service.Node"))
         using (var reader = new StreamReader(stream))
-            publics = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+            nodeSettings = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
         var receiver = MivelixServicePolicy.ReceiverOptions(
             ReadBounded(Path.Combine(primarySource, receiverName)),
-            (string)publics["rendezvousServer"], (string)publics["relayServer"], (string)publics["serverKey"]);
+            (string)nodeSettings["rendezvousServer"], (string)nodeSettings["relayServer"], (string)nodeSettings["serverKey"]);
         WriteNewConfig(receiverPath, receiver);
     }
     /// <summary>

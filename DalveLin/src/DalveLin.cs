@@ -56,7 +56,7 @@ class DalveLin {
       int session = Process.GetCurrentProcess().SessionId;
       bool locate = args.Length == 2 && args[0] == "/locate";
       foreach (var candidate in Process.GetProcesses()) {
-        using (var process = candidate) {
+        using (candidate) {
           if (!Own(candidate, desktop, session)) continue;
           if (locate) {
             // The text is UTF-16 little-endian with a byte order mark. If nothing matches, no file

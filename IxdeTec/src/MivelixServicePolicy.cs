@@ -104,10 +104,10 @@ internal static class MivelixServicePolicy {
             if (sid.IsWellKnown(WellKnownSidType.CreatorOwnerSid) && (rule.PropagationFlags & PropagationFlags.InheritOnly) != 0) continue;
             uint rights = (uint)rule.FileSystemRights;
             // These generic write and generic all bits are tested on the raw rights value because
-            // the named flags in the mask above do not cover them.
+            // the named flags in the mask below do not cover them.
             const uint genericWriteOrAll = 0x40000000 | 0x10000000;
             if (rule.AccessControlType == AccessControlType.Allow && (((rule.FileSystemRights & (FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes |
-                FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership)) != 0) || (rights & genericWriteOrAll) != 0) && !TrustedSid((SecurityIdentifier)rule.IdentityReference)) throw new InvalidOperationException("安装目录允许普通用户修改，不能用于系统服务。");
+                FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership)) != 0) || (rights & genericWriteOrAll) != 0) && !TrustedSid(sid)) throw new InvalidOperationException("安装目录允许普通用户修改，不能用于系统服务。");
         }
     }
 

@@ -157,8 +157,7 @@ internal static class IxdeTec {
                     throw new InvalidOperationException("后台配置目录不能是目录联接。");
                 MivelixServicePolicy.CheckSecurity(Directory.GetAccessControl(directory));
             } else {
-                var acl = (DirectorySecurity)ProtectedAcl(true, false);
-                Directory.CreateDirectory(directory, acl);
+                Directory.CreateDirectory(directory, (DirectorySecurity)ProtectedAcl(true, false));
             }
         }
         string primarySource = snapshot, primaryName = "identity.toml";
@@ -248,7 +247,7 @@ internal static class IxdeTec {
     private static string ServiceImage(IntPtr service) {
         uint needed;
         QueryServiceConfig(service, IntPtr.Zero, 0, out needed);
-        if (needed == 0 || needed > Delete) throw new InvalidOperationException("无法验证已有服务路径。");
+        if (needed == 0 || needed > 0x10000) throw new InvalidOperationException("无法验证已有服务路径。");
         IntPtr buffer = Marshal.AllocHGlobal((int)needed);
         try {
             Require(QueryServiceConfig(service, buffer, needed, out needed));
